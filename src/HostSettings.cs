@@ -57,6 +57,8 @@ namespace Motif
                 "cysaro", "motif");
         public static readonly string StorePath = Path.Combine(DataDirectory, "store.json");
         public static readonly string WebViewDataDirectory = Path.Combine(DataDirectory, "webview");
+        /// <summary>The image files that Motif-made appearance assets point at.</summary>
+        public static readonly string TexturesDirectory = Path.Combine(DataDirectory, "textures");
         public static readonly string TempDirectory = Path.Combine(Path.GetTempPath(), "cysaro-motif");
 
         private static string ReadDevelopmentOrigin()
