@@ -76,81 +76,77 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Transaction : IDisposable
+    /// <summary>Stand-in only: what a transaction and a group share. Each keeps the ids of the
+    /// elements created under it, so that rolling it back removes them.</summary>
+    public abstract class TransactionScope : IDisposable
     {
-        private readonly Document document;
+        protected readonly Document Document;
         internal readonly List<ElementId> Created = new List<ElementId>();
-        private TransactionStatus status;
+        protected TransactionStatus Status;
 
-        public Transaction(Document document, string name) { this.document = document; }
+        protected TransactionScope(Document document) { Document = document; }
+
+        public TransactionStatus RollBack()
+        {
+            End();
+            Document.Remove(Created);
+            return Status = TransactionStatus.RolledBack;
+        }
+
+        protected abstract void End();
+
+        public void Dispose() { if (Status == TransactionStatus.Started) RollBack(); }
+    }
+
+    public class Transaction : TransactionScope
+    {
+        public Transaction(Document document, string name) : base(document) { }
 
         public TransactionStatus Start()
         {
-            if (document.IsModifiable) throw new InvalidOperationException("A transaction is already open.");
-            document.OpenTransaction = this;
-            return status = TransactionStatus.Started;
+            if (Document.IsModifiable) throw new InvalidOperationException("A transaction is already open.");
+            Document.OpenTransaction = this;
+            return Status = TransactionStatus.Started;
         }
 
         public TransactionStatus Commit()
         {
             End();
-            if (document.OpenGroup != null) document.OpenGroup.Created.AddRange(Created);
-            return status = TransactionStatus.Committed;
+            Document.OpenGroup?.Created.AddRange(Created);
+            return Status = TransactionStatus.Committed;
         }
 
-        public TransactionStatus RollBack()
+        protected override void End()
         {
-            End();
-            document.Remove(Created);
-            return status = TransactionStatus.RolledBack;
+            if (Status != TransactionStatus.Started) throw new InvalidOperationException("The transaction has not been started.");
+            Document.OpenTransaction = null;
         }
-
-        private void End()
-        {
-            if (status != TransactionStatus.Started) throw new InvalidOperationException("The transaction has not been started.");
-            document.OpenTransaction = null;
-        }
-
-        public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
     }
 
-    public class TransactionGroup : IDisposable
+    public class TransactionGroup : TransactionScope
     {
-        private readonly Document document;
-        internal readonly List<ElementId> Created = new List<ElementId>();
-        private TransactionStatus status;
-
-        public TransactionGroup(Document document, string name) { this.document = document; }
+        public TransactionGroup(Document document, string name) : base(document) { }
 
         public TransactionStatus Start()
         {
-            if (document.IsModifiable || document.OpenGroup != null)
+            if (Document.IsModifiable || Document.OpenGroup != null)
                 throw new InvalidOperationException("A transaction or group is already open.");
-            document.OpenGroup = this;
-            return status = TransactionStatus.Started;
+            Document.OpenGroup = this;
+            return Status = TransactionStatus.Started;
         }
 
         public TransactionStatus Assimilate()
         {
             End();
-            return status = TransactionStatus.Committed;
+            return Status = TransactionStatus.Committed;
         }
 
-        public TransactionStatus RollBack()
+        protected override void End()
         {
-            End();
-            document.Remove(Created);
-            return status = TransactionStatus.RolledBack;
-        }
-
-        private void End()
-        {
-            if (status != TransactionStatus.Started || document.IsModifiable)
+            if (Status != TransactionStatus.Started || Document.IsModifiable)
                 throw new InvalidOperationException("The group is not started or a transaction inside it is still open.");
-            document.OpenGroup = null;
+            Document.OpenGroup = null;
         }
-
-        public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
     }
 
     public class Element
