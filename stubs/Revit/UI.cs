@@ -59,17 +59,17 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    /// <summary>Stand-in only: starts Revit with a project of that title open, or with none.</summary>
+    /// <summary>Stand-in only: starts Revit with a metric project of that title open, or with none.</summary>
     public static class RevitSession
     {
         public static UIApplication Current { get; private set; }
 
-        public static UIApplication Start(string projectTitle, DisplayUnit units = DisplayUnit.METRIC)
+        public static UIApplication Start(string projectTitle)
         {
             var application = new ApplicationServices.Application();
             return Current = new UIApplication(application)
             {
-                ActiveUIDocument = projectTitle == null ? null : new UIDocument(new Document(projectTitle, units, application))
+                ActiveUIDocument = projectTitle == null ? null : new UIDocument(new Document(projectTitle, DisplayUnit.METRIC, application))
             };
         }
     }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -119,7 +121,18 @@ namespace Motif.Tests
         [Fact]
         public void MaterialsListNeedsAnOpenProject()
         {
-            Assert.Empty(Send(Bridge("Empty"), "materials.list")["result"]["materials"]);
+            HostBridge bridge = Bridge("Listed");
+            Document document = RevitSession.Current.ActiveUIDocument.Document;
+            using (var transaction = new Transaction(document, "material"))
+            {
+                transaction.Start();
+                Material.Create(document, "Glass");
+                transaction.Commit();
+            }
+            JToken listed = Send(bridge, "materials.list")["result"]["materials"].Single();
+            Assert.Equal("Glass", (string)listed["name"]);
+            Assert.Equal("Glass", document.GetElement(new ElementId((int)listed["id"])).Name);
+
             JObject reply = Send(Bridge(null), "materials.list");
             Assert.Equal("failed", ErrorCode(reply));
             Assert.Equal("Open a project in Revit first.", (string)reply["error"]["message"]);
