@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid) { GUID = guid; }
 
         public Guid GUID { get; }
-        public string SchemaName { get; internal set; }
 
         public static Schema Lookup(Guid guid)
         {
@@ -39,7 +38,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public SchemaBuilder(Guid guid) { schema = new Schema(guid); }
 
-        public void SetSchemaName(string name) { schema.SchemaName = name; }
+        public void SetSchemaName(string name) { }
         public void SetVendorId(string vendorId) { }
         public void SetReadAccessLevel(AccessLevel level) { }
         public void SetWriteAccessLevel(AccessLevel level) { }

@@ -39,12 +39,10 @@ namespace Autodesk.Revit.DB
         {
             Name = name;
             Target = target;
-            HostOrientation = orientation;
         }
 
         public string Name { get; }
         public FillPatternTarget Target { get; }
-        public FillPatternHostOrientation HostOrientation { get; }
         public void SetFillGrids(IList<FillGrid> grids) { this.grids = grids.ToList(); }
         public IList<FillGrid> GetFillGrids() { return grids.ToList(); }
     }
