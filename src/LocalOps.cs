@@ -100,7 +100,7 @@ namespace Motif
             JToken value = args["value"];
             // Read, modify and write is not locked, so two concurrent setters can each overwrite
             // the other's change.
-            JObject store = ReadStore();
+            JObject store = ReadStore(true);
             if (value == null || value.Type == JTokenType.Null)
             {
                 store.Remove(key);
@@ -133,7 +133,7 @@ namespace Motif
 
         public static void StoreWrite(string key, string value)
         {
-            JObject store = ReadStore();
+            JObject store = ReadStore(true);
             store[key] = value;
             WriteStore(store);
         }
@@ -270,17 +270,19 @@ namespace Motif
 
         /// <returns>The whole store, or an empty object when the file is missing or
         /// unreadable. A broken store.json loses its contents but never fails the
-        /// call.</returns>
-        private static JObject ReadStore()
+        /// call; only a read for writing back fails while the file exists but
+        /// cannot be read, so a locked store is not overwritten with an empty one.</returns>
+        private static JObject ReadStore(bool forWrite = false)
         {
             try
             {
                 // Read as UTF-8, matching the BOM-less UTF-8 written by WriteStore.
                 return JObject.Parse(File.ReadAllText(HostSettings.StorePath, Encoding.UTF8));
             }
-            catch (Exception)
+            catch (Exception error) when (!forWrite || error is FileNotFoundException
+                    || error is DirectoryNotFoundException || error is JsonException)
             {
-                // Missing, unreadable, or not JSON: an empty store, not an error.
+                // Missing or not JSON, or unreadable on a plain read: an empty store, not an error.
                 return new JObject();
             }
         }

@@ -62,6 +62,13 @@ namespace Motif.Tests
             Assert.True((bool)Send(bridge, "store.set", new { key = "test_key", value = "ä value" })["ok"]);
             Assert.Equal("ä value", (string)Send(bridge, "store.get", new { key = "test_key" })["result"]["value"]);
 
+            // A store.json that is held open elsewhere fails the set instead of being written back empty.
+            using (new FileStream(HostSettings.StorePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal("failed", ErrorCode(Send(bridge, "store.set", new { key = "test_other", value = "x" })));
+            }
+            Assert.Equal("ä value", (string)Send(bridge, "store.get", new { key = "test_key" })["result"]["value"]);
+
             Send(bridge, "store.set", new { key = "test_key", value = (string)null });
             Assert.Equal(JTokenType.Null, Send(bridge, "store.get", new { key = "test_key" })["result"]["value"].Type);
 
