@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Autodesk.Revit.UI;
 
@@ -30,8 +29,8 @@ namespace Motif
                 };
                 // Both icons come from LoadIcon, which frozen-loads embedded resources; a missing
                 // resource name throws and lands in the catch below, failing startup.
-                button.LargeImage = (ImageSource)LoadIcon("motif-32.png");
-                button.Image = (ImageSource)LoadIcon("motif-16.png");
+                button.LargeImage = LoadIcon("motif-32.png");
+                button.Image = LoadIcon("motif-16.png");
                 panel.AddItem(button);
                 return Result.Succeeded;
             }

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
-using System.Windows.Media;
 using Autodesk.Revit.UI;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -55,12 +54,12 @@ namespace Motif
         {
             queue = RevitQueue.Create();
             // dialog.close only hides, so the page and its state survive until the next Open.
-            bridge = new HostBridge(queue, new Action(Hide));
+            bridge = new HostBridge(queue, Hide);
             // Run once per window creation, which means once per Revit session in practice.
             LocalOps.DeleteStaleTempFiles();
 
             Title = "Motif";
-            Icon = (ImageSource)Application.LoadIcon("motif-32.png");
+            Icon = Application.LoadIcon("motif-32.png");
             Content = webView;
             ShowInTaskbar = false;
             MinWidth = MINIMUM_SIZE;
